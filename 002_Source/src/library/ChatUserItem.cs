@@ -45,6 +45,7 @@ namespace ChatSystem {
       set { mIdTag = value; }
     }
 
+    [XmlIgnore]
     public TcpClient ClientValue {
       get { return mClient; }
       set { mClient = value; }

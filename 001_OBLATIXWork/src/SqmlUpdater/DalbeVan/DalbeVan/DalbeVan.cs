@@ -115,25 +115,25 @@ namespace ChatSystem
 
             switch (lMsgType)
             {
-                case MessageBuffer.BufferType.kMsgChatData:
+                case MessageBuffer.BufferType.DATA:
                     BroadcastData(user.IdTagValue, lInBuf);
                     break;
 
-                case MessageBuffer.BufferType.kMsgSetUserName:
+                case MessageBuffer.BufferType.USERNAME:
                     Utility.ConsoleLog(LogLevel.Info, "Setting ID '" + user.IdTagValue + "' to user '" + lInBuf.UserValue + "'");
                     user.IdTagValue = lInBuf.UserValue;
 
 
                     // We need to reply to the client to accept that he can start chatting...
-                    lInBuf.Set(MessageBuffer.BufferType.kMsgChatData, "Server", "You are connected.");
+                    lInBuf.Set(MessageBuffer.BufferType.DATA, "Server", "You are connected.");
                     if (!user.WriteStream(lInBuf))
                     {
                         Utility.ConsoleLog(LogLevel.Error, "HandleInput: Cannot write to " + user.IdTagValue);
                     }
                     break;
 
-                case MessageBuffer.BufferType.kMsgDisconnect:
-                    lOutBuffer = new MessageBuffer(MessageBuffer.BufferType.kMsgDisconnect, "Server", user.IdTagValue + " has disconnected");
+                case MessageBuffer.BufferType.DISCONNECT:
+                    lOutBuffer = new MessageBuffer(MessageBuffer.BufferType.DISCONNECT, "Server", user.IdTagValue + " has disconnected");
                     BroadcastData("Server", lOutBuffer);
                     break;
 
