@@ -64,6 +64,7 @@ namespace ChatSystem.Tests
     //*************************************************************************************
     // The server's jobs, talked to over localhost:8008 as a chat client does
     //
+    [Collection("Port 8008")]
     public class ServerTests : IClassFixture<ServerFixture>
     {
         private ServerFixture mFixture;
@@ -79,11 +80,8 @@ namespace ChatSystem.Tests
             return Encoding.ASCII.GetBytes((char)aType + aUser + "\0" + aContents);
         }
 
-        // ReadLoop walks the user list without the lock that ListenWorker takes to add a user,
-        // so clients connect only while the server is idle.
         private static TcpClient[] Connect(int aCount)
         {
-            Thread.Sleep(300);
             TcpClient[] lClients = new TcpClient[aCount];
             for (int i = 0; i < aCount; i++)
             {
@@ -126,6 +124,22 @@ namespace ChatSystem.Tests
             {
                 SetName(lClients[i], "start" + i);
             }
+        }
+
+        [Fact]
+        public void ClientsConnectWhileAUserChats()
+        {
+            TcpClient[] lClients = Connect(1);
+            SetName(lClients[0], "talker");
+            TcpClient lLate = null;
+            for (int i = 0; i < 40; i++)
+            {
+                Send(lClients[0], Wire(2, "talker", "hi"));
+                lLate = new TcpClient("localhost", 8008);
+                Assert.Equal(Wire(2, "talker", "hi"), Receive(lClients[0]));
+            }
+            lLate.ReceiveTimeout = 5000;
+            SetName(lLate, "late");
         }
 
         [Fact]
@@ -191,6 +205,27 @@ namespace ChatSystem.Tests
             {
                 return lReader.ReadToEnd();
             }
+        }
+    }
+
+    //*************************************************************************************
+    // The listener's shutdown as DalbeVan.Run does it: RequestStop, then Abort if still alive
+    //
+    [Collection("Port 8008")]
+    public class ListenWorkerTests
+    {
+        [Fact]
+        public void AbortEndsAWorkerThatIsStillListening()
+        {
+            ListenWorker lWorker = new ListenWorker();
+            Thread lThread = new Thread(lWorker.DoWork);
+            lThread.Start();
+            Thread.Sleep(500);
+            lWorker.RequestStop();
+            Assert.False(lThread.Join(1500));
+
+            lWorker.Abort();
+            Assert.True(lThread.Join(5000));
         }
     }
 }

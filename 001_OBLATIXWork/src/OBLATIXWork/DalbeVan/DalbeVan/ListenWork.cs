@@ -7,6 +7,7 @@ namespace ChatSystem
     public class ListenWorker
     {
         private TcpClient clientSocket;
+        private TcpListener listener;
         public bool mIsAlive;
         private volatile bool _shouldStop;
 
@@ -19,7 +20,7 @@ namespace ChatSystem
             {
                 Console.WriteLine("DoWork: Starting up listener");
                 mIsAlive = true;
-                TcpListener listener = new TcpListener(new IPEndPoint(IPAddress.Any, 8008));
+                listener = new TcpListener(new IPEndPoint(IPAddress.Any, 8008));
                 listener.Start();
                 while (!_shouldStop)
                 {
@@ -59,7 +60,7 @@ namespace ChatSystem
         {
             Console.WriteLine("Abort: started");
             mIsAlive = false;
-            Abort();
+            listener.Stop();
         }
     }
 }

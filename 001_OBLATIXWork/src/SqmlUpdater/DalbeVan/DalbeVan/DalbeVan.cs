@@ -53,6 +53,7 @@ namespace ChatSystem
         {
             logger.Info("StartBackgroundListener:1:");
             ListenWorker lObject = new ListenWorker();
+            workerObject = lObject;
             System.Threading.Thread lThread = new System.Threading.Thread(lObject.DoWork);
             lThread.Start();
             System.Console.WriteLine("Run: Started worker thread...");
@@ -68,12 +69,15 @@ namespace ChatSystem
             while (true)
             {
                 bool lHaveData = false;
-                foreach (ChatUserItem lUser in Utility.mChatUsers)
+                lock (Utility.mChatUsers)
                 {
-                    if (lUser.IsValidValue && lUser.ClientValue.Available > 0)
+                    foreach (ChatUserItem lUser in Utility.mChatUsers)
                     {
-                        lHaveData = true;
-                        HandleInput(lUser);
+                        if (lUser.IsValidValue && lUser.ClientValue.Available > 0)
+                        {
+                            lHaveData = true;
+                            HandleInput(lUser);
+                        }
                     }
                 }
 
