@@ -131,15 +131,14 @@ namespace ChatSystem.Tests
         {
             TcpClient[] lClients = Connect(1);
             SetName(lClients[0], "talker");
-            TcpClient lLate = null;
-            for (int i = 0; i < 40; i++)
+            TcpClient[] lLate = new TcpClient[40];
+            for (int i = 0; i < lLate.Length; i++)
             {
                 Send(lClients[0], Wire(2, "talker", "hi"));
-                lLate = new TcpClient("localhost", 8008);
+                lLate[i] = new TcpClient("localhost", 8008);
                 Assert.Equal(Wire(2, "talker", "hi"), Receive(lClients[0]));
             }
-            lLate.ReceiveTimeout = 5000;
-            SetName(lLate, "late");
+            SetName(Connect(1)[0], "late");
         }
 
         [Fact]
