@@ -28,7 +28,7 @@ namespace ChatSystem
         //
         public void Run()
         {
-            string lMessage = string.Format("I'm {0} at {1}...", IPAddress.Any, 8008);
+            string lMessage = string.Format("I'm {0} at {1}...", IPAddress.Any, GeneralRoutines.DEFAULT_SERVER_PORT);
             logger.Info("Run:1: " + lMessage);
             System.Console.WriteLine(lMessage);
             StartBackgroundListener();

@@ -20,7 +20,7 @@ namespace ChatSystem
             {
                 Console.WriteLine("DoWork: Starting up listener");
                 mIsAlive = true;
-                listener = new TcpListener(new IPEndPoint(IPAddress.Any, 8008));
+                listener = new TcpListener(new IPEndPoint(IPAddress.Any, GeneralRoutines.DEFAULT_SERVER_PORT));
                 listener.Start();
                 while (!_shouldStop)
                 {

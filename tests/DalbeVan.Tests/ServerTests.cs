@@ -85,7 +85,7 @@ namespace ChatSystem.Tests
             TcpClient[] lClients = new TcpClient[aCount];
             for (int i = 0; i < aCount; i++)
             {
-                lClients[i] = new TcpClient("localhost", 8008);
+                lClients[i] = new TcpClient(GeneralRoutines.DEFAULT_CHAT_SERVER, GeneralRoutines.DEFAULT_SERVER_PORT);
                 lClients[i].ReceiveTimeout = 5000;
             }
             Thread.Sleep(300);
@@ -135,7 +135,7 @@ namespace ChatSystem.Tests
             for (int i = 0; i < lLate.Length; i++)
             {
                 Send(lClients[0], Wire(2, "talker", "hi"));
-                lLate[i] = new TcpClient("localhost", 8008);
+                lLate[i] = new TcpClient(GeneralRoutines.DEFAULT_CHAT_SERVER, GeneralRoutines.DEFAULT_SERVER_PORT);
                 Assert.Equal(Wire(2, "talker", "hi"), Receive(lClients[0]));
             }
             SetName(Connect(1)[0], "late");
