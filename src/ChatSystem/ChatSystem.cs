@@ -1022,15 +1022,11 @@ namespace ChatSystem
         public static MessageBuffer BuildSample(BufferType aType)
         {
             logger.Info("BuildSample: aType='" + aType + "'");            
-            string newString = System.Guid.NewGuid().ToString();  // Generate a unique string. 
             MessageBuffer one;
 
             if (aType != BufferType.INVALID)
             {
-                BufferType mType = aType;
-                string mContents = "aaa";
-
-                one = new MessageBuffer(mType, "user", mContents);
+                one = new MessageBuffer(aType, "user", "aaa");
             }
             else
             {
