@@ -156,7 +156,7 @@ namespace ChatSystem {
     }
 
     public ChatUserItem FromXML(string xml){
-      ChatUserItem option;
+      ChatUserItem newOne;
       if( (xml != null) && (xml.Length > 0) ) {
         try {
           XmlSerializer s = new XmlSerializer(typeof(ChatUserItem));
@@ -164,16 +164,16 @@ namespace ChatSystem {
           settings.DtdProcessing = DtdProcessing.Prohibit;
           settings.XmlResolver   = null;
           using(XmlReader reader = XmlReader.Create(new StringReader(xml), settings)) {
-            option = (ChatUserItem)s.Deserialize(reader);
+            newOne = (ChatUserItem)s.Deserialize(reader);
           }
         } catch(Exception ex) {
           logger.Error("FromXML: Got exception '" + ex + "'");
           throw new Exception("FromXML", ex);
         }
       } else {
-        option = null;
+        newOne = null;
       }
-      return option;
+      return newOne;
     }
 
     public bool WriteFile(string fileName) {
@@ -193,8 +193,8 @@ namespace ChatSystem {
         StreamReader t = new StreamReader(fileName);
         string      xml = t.ReadToEnd();
         t.Close();
-        ChatUserItem option = FromXML(xml);
-        Set(option);
+        ChatUserItem newOne = FromXML(xml);
+        Set(newOne);
       } catch(Exception ex) {
         logger.Info("ReadFile: Got exception '" + ex + "'");
         return false;
@@ -290,20 +290,20 @@ namespace ChatSystem {
       try {
         NetworkStream   netStream = mClient.GetStream();
         int             numAvail  = mClient.Available;
-        byte[]          arr1      = new byte [numAvail];
+        byte[]          readBytes = new byte [numAvail];
       
         logger.Info("ReadStream:1: " + numAvail + " bytes available");
-        int readLen = netStream.Read(arr1, 0, numAvail);
+        int readLen = netStream.Read(readBytes, 0, numAvail);
         if(readLen < 1) {
           logger.Error("ReadStream: Got empty read, dropping user " + IdTagValue);
           mIsValid = false;
           return null;
         }
 
-        MessageBuffer.LogByteArray(arr1, LogLevel.Info, "    ", "Bytes read in:");
+        MessageBuffer.LogByteArray(readBytes, LogLevel.Info, "    ", "Bytes read in:");
 
         MessageBuffer msgBuf = new MessageBuffer();
-        if(!msgBuf.LoadFromByteArray(arr1)) {
+        if(!msgBuf.LoadFromByteArray(readBytes)) {
           logger.Error("ReadStream: Failed to create message buffer, dropping user " + IdTagValue);
           mIsValid = false;
           return null;
